@@ -1,9 +1,13 @@
 namespace EvvoNia.Savage.Core
 {
+    // Connection state of the multiroom device.
     /// <summary>Ciclo de vida do link TCP com o multiroom.</summary>
     public enum SavageState
     {
         /// <summary>Sem host/porta configurados.</summary>
+        /// <remarks>
+        /// NotConfigured is value 0, so an unset field reads as not configured.
+        /// </remarks>
         NotConfigured,
 
         /// <summary>Tentando o TCP connect.</summary>
