@@ -8,7 +8,7 @@ namespace EvvoNia.Savage.Tests
     {
         private readonly SavageController _c = new SavageController(null);
 
-        private static byte[] ZoneFrame(byte cmd, byte zone, byte volume, byte mute, byte input, byte status = 0)
+        internal static byte[] ZoneFrame(byte cmd, byte zone, byte volume, byte mute, byte input, byte status = 0)
         {
             // zone, volume, 0, mute, 0, treble, mid, bass, input 0..5, status
             return new byte[] { 0x02, 0x0D, cmd, zone, volume, 0, mute, 0, 0xFB, 0x00, 0x05, input, status };

@@ -48,9 +48,9 @@ namespace EvvoNia.Savage.CrestronDriver
             Controller.ZoneChanged += z => _zones[z - 1].ApplyState();
             _license.VerdictChanged += () =>
             {
-                OnTextsChanged();
                 // As leituras também passam pelo portão da licença.
                 if (IsLicensed) Controller.RefreshAll();
+                OnTextsChanged();
             };
             UpdateProperties();
         }
