@@ -19,7 +19,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
     public interface IDriverEntityCommand
     {
-        /// <summary>Parameters by id; a value is a DriverEntityValue, a bool, a number or a text.</summary>
+        /// <summary>Parameters by id; a value is a bool, a number or a text.</summary>
         void Execute(IDictionary<string, object> parameters);
     }
 
@@ -149,7 +149,6 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
                     string id = p.GetCustomAttribute<EntityParameterAttribute>()?.Id ?? p.Name;
                     object value;
                     if (!parameters.TryGetValue(id, out value)) throw new ArgumentException("Missing parameter '" + id + "'.");
-                    if (value is DriverEntityValue) value = ((DriverEntityValue)value).Value;
                     return Convert.ChangeType(value, p.ParameterType, CultureInfo.InvariantCulture);
                 }).ToArray();
                 try
@@ -213,60 +212,64 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public DriverEntityValue? GetValue(object owner, string id) => new DriverEntityValue(_text);
     }
 
-    /// <summary>extension:doCommand: parameter "command" names the command; the rest are its parameters.</summary>
-    public sealed class ExtensionDoCommandExecutor : IDriverEntityCommand
+    /// <summary>Runs another command of the entity by id; an unknown id is logged.</summary>
+    public abstract class ExtensionExecutor : IDriverEntityCommand
     {
         private readonly Func<string, IDriverEntityCommand> _getCommand;
         private readonly Action<string> _logger;
 
-        public ExtensionDoCommandExecutor(Func<string, IDriverEntityCommand> getCommand, Action<string> logger)
+        protected ExtensionExecutor(Func<string, IDriverEntityCommand> getCommand, Action<string> logger)
         {
             _getCommand = getCommand;
             _logger = logger;
         }
 
-        public void Execute(IDictionary<string, object> parameters)
-        {
-            object name;
-            parameters.TryGetValue("command", out name);
-            var command = _getCommand(Convert.ToString(name, CultureInfo.InvariantCulture) ?? string.Empty);
-            if (command == null)
-            {
-                _logger?.Invoke("extension:doCommand: unknown command '" + name + "'");
-                return;
-            }
+        public abstract void Execute(IDictionary<string, object> parameters);
 
-            command.Execute(parameters.Where(p => p.Key != "command").ToDictionary(p => p.Key, p => p.Value));
+        protected void Run(string id, IDictionary<string, object> parameters)
+        {
+            var command = string.IsNullOrEmpty(id) ? null : _getCommand(id);
+            if (command == null) _logger?.Invoke(GetType().Name + ": unknown command '" + id + "'");
+            else command.Execute(parameters);
+        }
+
+        protected static string Text(IDictionary<string, object> parameters, string key)
+        {
+            object value;
+            parameters.TryGetValue(key, out value);
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>extension:doCommand: parameter "command" names the command; the rest are its parameters.</summary>
+    public sealed class ExtensionDoCommandExecutor : ExtensionExecutor
+    {
+        public ExtensionDoCommandExecutor(Func<string, IDriverEntityCommand> getCommand, Action<string> logger)
+            : base(getCommand, logger)
+        {
+        }
+
+        public override void Execute(IDictionary<string, object> parameters)
+        {
+            Run(Text(parameters, "command"), parameters.Where(p => p.Key != "command").ToDictionary(p => p.Key, p => p.Value));
         }
     }
 
     /// <summary>extension:setPropertyValue: runs "set" + the property id with its first letter upper-cased.</summary>
-    public sealed class ExtensionSetPropertyValueExecutor : IDriverEntityCommand
+    public sealed class ExtensionSetPropertyValueExecutor : ExtensionExecutor
     {
-        private readonly Func<string, IDriverEntityCommand> _getCommand;
-        private readonly Action<string> _logger;
-
         public ExtensionSetPropertyValueExecutor(Func<string, IDriverEntityCommand> getCommand, Action<string> logger)
+            : base(getCommand, logger)
         {
-            _getCommand = getCommand;
-            _logger = logger;
         }
 
-        public void Execute(IDictionary<string, object> parameters)
+        public override void Execute(IDictionary<string, object> parameters)
         {
-            object property, value;
-            parameters.TryGetValue("property", out property);
+            string id = Text(parameters, "property");
+            object value;
             parameters.TryGetValue("value", out value);
-            string id = Convert.ToString(property, CultureInfo.InvariantCulture) ?? string.Empty;
-            var command = id.Length == 0 ? null
-                : _getCommand("set" + char.ToUpperInvariant(id[0]) + id.Substring(1));
-            if (command == null)
-            {
-                _logger?.Invoke("extension:setPropertyValue: unknown property '" + id + "'");
-                return;
-            }
-
-            command.Execute(new Dictionary<string, object> { { "value", value } });
+            Run(id.Length == 0 ? id : "set" + char.ToUpperInvariant(id[0]) + id.Substring(1),
+                new Dictionary<string, object> { { "value", value } });
         }
     }
 }

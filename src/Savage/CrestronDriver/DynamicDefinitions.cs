@@ -56,7 +56,6 @@ namespace EvvoNia.Savage.CrestronDriver
             {
                 object value;
                 parameters.TryGetValue("value", out value);
-                if (value is DriverEntityValue) value = ((DriverEntityValue)value).Value;
                 _handler(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
             }
         }
