@@ -23,6 +23,7 @@ namespace EvvoNia.Savage.Tests
         private readonly ConcurrentQueue<string> _changes = new ConcurrentQueue<string>();
         private readonly HttpListener _http = new HttpListener();
         private readonly string _data = Directory.CreateTempSubdirectory().FullName;
+        private readonly ManualResetEventSlim _accepted = new ManualResetEventSlim(true);
         private SavagePlatformDriver _platform;
 
         private ReflectedAttributeDriverEntity Zone(int zone) => _platform.Zones[zone - 1];
@@ -32,6 +33,23 @@ namespace EvvoNia.Savage.Tests
         private static void Until(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 10000));
 
         private void Start(int licence = 200)
+        {
+            Create(licence);
+            _platform.Configure("", 0, "en");
+            _platform.Start();
+            Until(() => Value(_platform, "status") == (licence == 200 ? "Enter the multiroom IP" : "Enter the multiroom IP" + Blocked));
+
+            Task.Run(Serve);
+            _platform.Configure("127.0.0.1", _peer.Port, "en");
+            if (licence == 200)
+            {
+                Expect("02 03 00", "02 03 18", "02 04 05 01", "02 04 05 02", "02 04 05 03", "02 04 05 04");
+                Until(() => Value(Zone(4), "volume") == "40");
+            }
+        }
+
+        /// <summary>The licence server (answering once the multiroom holds a link) and the platform, not started.</summary>
+        private void Create(int licence)
         {
             var port = new TcpListener(IPAddress.Loopback, 0);
             port.Start();
@@ -44,6 +62,7 @@ namespace EvvoNia.Savage.Tests
                 while (true)
                 {
                     var context = await _http.GetContextAsync();
+                    _accepted.Wait();
                     context.Response.StatusCode = licence;
                     context.Response.Close();
                 }
@@ -70,41 +89,33 @@ namespace EvvoNia.Savage.Tests
                 string id = entity.ControllerId;
                 entity.PropertyChanged += (property, value) => _changes.Enqueue(id + " " + property + " = " + value);
             }
-
-            _platform.Configure("", 0, "en");
-            _platform.Start();
-            Until(() => Value(_platform, "status") == (licence == 200 ? "Enter the multiroom IP" : "Enter the multiroom IP" + Blocked));
-
-            Task.Run(Serve);
-            _platform.Configure("127.0.0.1", _peer.Port, "en");
-            if (licence == 200)
-            {
-                Expect("02 03 00", "02 03 18", "02 04 05 01", "02 04 05 02", "02 04 05 03", "02 04 05 04");
-                Until(() => Value(Zone(4), "volume") == "40");
-            }
         }
 
-        /// <summary>The multiroom: records each frame and answers the reads (4 zones, 6 inputs, zone 1 on).</summary>
+        /// <summary>The multiroom: accepts each link, records each frame and answers the reads (4 zones, 6 inputs, zone 1 on).</summary>
         private void Serve()
         {
-            _peer.Accept();
-            try
+            while (true)
             {
-                while (true)
+                _peer.Accept();
+                _accepted.Set();
+                try
                 {
-                    string frame = _peer.Frame();
-                    _frames.Add(frame);
-                    if (frame == "02 03 00") _peer.Send(0x02, 0x07, 0x80, 1, 2, 3, 1);
-                    if (frame == "02 03 18") _peer.Send(0x02, 0x05, 0x98, 6, 4);
-                    if (frame.StartsWith("02 04 05 "))
+                    while (true)
                     {
-                        byte z = Convert.ToByte(frame.Substring(9), 16);
-                        _peer.Send(FrameTests.ZoneFrame(0x85, z, (byte)(10 * z), (byte)(z == 1 ? 0 : 1), (byte)(z - 1)));
+                        string frame = _peer.Frame();
+                        _frames.Add(frame);
+                        if (frame == "02 03 00") _peer.Send(0x02, 0x07, 0x80, 1, 2, 3, 1);
+                        if (frame == "02 03 18") _peer.Send(0x02, 0x05, 0x98, 6, 4);
+                        if (frame.StartsWith("02 04 05 "))
+                        {
+                            byte z = Convert.ToByte(frame.Substring(9), 16);
+                            _peer.Send(FrameTests.ZoneFrame(0x85, z, (byte)(10 * z), (byte)(z == 1 ? 0 : 1), (byte)(z - 1)));
+                        }
                     }
                 }
-            }
-            catch (Exception)
-            {
+                catch (Exception)
+                {
+                }
             }
         }
 
@@ -125,7 +136,14 @@ namespace EvvoNia.Savage.Tests
         [Fact]
         public void J1_ConnectShowsStatusDeviceAndEveryZone()
         {
-            Start();
+            // The host's order on a first run: the link comes up before the licence answers Ok.
+            _accepted.Reset();
+            Create(200);
+            Task.Run(Serve);
+            _platform.Configure("127.0.0.1", _peer.Port, "en");
+            _platform.Start();
+            Until(() => Value(_platform, "zonesSummary") == "4 zones / 6 inputs");
+            Until(() => Value(Zone(4), "volume") == "40");
             Until(() => Value(_platform, "status") == "Connected");
             Assert.Contains("platform status = Connecting...", _changes);
             Assert.Equal("On - Firmware 1.2.3", Value(_platform, "deviceInfo"));

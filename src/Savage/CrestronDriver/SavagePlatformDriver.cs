@@ -48,8 +48,9 @@ namespace EvvoNia.Savage.CrestronDriver
             Controller.ZoneChanged += z => _zones[z - 1].ApplyState();
             _license.VerdictChanged += () =>
             {
-                // As leituras também passam pelo portão da licença.
-                if (IsLicensed) Controller.RefreshAll();
+                // As leituras também passam pelo portão da licença: com a ligação já ativa,
+                // recomeça para refazer as leituras da conexão (geral, zonas, cada zona).
+                if (IsLicensed && Controller.IsOnline) Controller.Restart();
                 OnTextsChanged();
             };
             UpdateProperties();
