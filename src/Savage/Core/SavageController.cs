@@ -454,6 +454,13 @@ namespace EvvoNia.Savage.Core
 
                 if (!Allowed())
                 {
+                    // No reads are sent while commands are refused, so the silence is counted
+                    // again from here.
+                    lock (_lock)
+                    {
+                        _lastReceive = DateTime.UtcNow;
+                    }
+
                     continue;
                 }
 
@@ -742,7 +749,8 @@ namespace EvvoNia.Savage.Core
 
         private void RaiseAllZones()
         {
-            int count = ZoneCount;
+            // An unknown count raises all MaxZones zones, as the reads do.
+            int count = ZoneCount > 0 ? ZoneCount : SavageProtocol.MaxZones;
             for (int z = 1; z <= count; z++)
             {
                 ZoneChanged?.Invoke(z);

@@ -189,7 +189,7 @@ namespace EvvoNia.Savage.CrestronDriver
             // Each call replaces the target and restarts the one-shot timer, so only the last
             // value is sent. For example, 10, 20 and 30 within 100 ms send a single SetVolume(30)
             // 250 ms after the last call.
-            _pendingVolume = level;
+            lock (_volumeTimer) _pendingVolume = level;
             Publish("volume", level, ref _volume);
             UpdateTile();
             _volumeTimer.Change(Debounce, Timeout.InfiniteTimeSpan);
@@ -331,8 +331,10 @@ namespace EvvoNia.Savage.CrestronDriver
 
         public void Stop()
         {
-            // Stopping the timer prevents a flush after the entity is stopped.
+            // Stopping the timer prevents a flush after the entity is stopped; the target is
+            // dropped with it, so ApplyState follows the device again after a restart.
             _volumeTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            _pendingVolume = null;
             ReadyIndicatorIsReady = false;
             OnlineIndicatorIsOnline = false;
         }
@@ -431,11 +433,16 @@ namespace EvvoNia.Savage.CrestronDriver
         /// <summary>Sends the coalesced volume target of the debounce window, if any.</summary>
         private void FlushVolume()
         {
-            int? target = _pendingVolume;
+            int? target;
+            // Read and cleared together, so a target set meanwhile stays for the rearmed timer.
+            // Cleared before sending so ApplyState follows the device again.
+            lock (_volumeTimer)
+            {
+                target = _pendingVolume;
+                _pendingVolume = null;
+            }
             if (!target.HasValue) return;
-            // Cleared before sending so ApplyState follows the device again. If the send fails, Do
-            // resyncs to the device volume.
-            _pendingVolume = null;
+            // If the send fails, Do resyncs to the device volume.
             Do(c => c.SetVolume(Zone, target.Value));
         }
 
