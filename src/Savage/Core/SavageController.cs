@@ -38,10 +38,10 @@ namespace EvvoNia.Savage.Core
         public TimeSpan ZoneInfoTimeout { get; set; } = TimeSpan.FromSeconds(3);
 
         /// <summary>Gap após cada comando.</summary>
-        public int CommandGapMs { get; set; } = 150;
+        public int CommandGapMs { get; set; } = SavageProtocol.DefaultDelayMs;
 
         /// <summary>Espera após ligar a alimentação — o aparelho demora a estabilizar.</summary>
-        public int PowerOnDelayMs { get; set; } = 8000;
+        public int PowerOnDelayMs { get; set; } = SavageProtocol.PowerOnDelayMs;
 
         /// <summary>
         /// Gate checked before every enqueue and on each keep-alive tick. A null delegate counts as
@@ -661,7 +661,7 @@ namespace EvvoNia.Savage.Core
                 z.Mid = SavageProtocol.ByteToEq(f[9]);
                 z.Bass = SavageProtocol.ByteToEq(f[10]);
                 // Wire values 0..5 become inputs 1..6. Any other value becomes 0 (unknown).
-                z.Input = f[11] < 6 ? f[11] + 1 : 0;
+                z.Input = f[11] < SavageProtocol.MaxInputs ? f[11] + 1 : 0;
                 z.Status = f[12];
 
                 // Modelo desconhecido: a zona acusa presença pela própria resposta

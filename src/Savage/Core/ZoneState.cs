@@ -38,7 +38,7 @@ namespace EvvoNia.Savage.Core
         public int Status { get; set; }
 
         /// <summary>Zona sem falha reportada: OK ou ambos os canais em stand-by.</summary>
-        public bool StatusOk { get { return Status == 0 || Status == 6; } }
+        public bool StatusOk { get { return Status == (int)ZoneStatus.Ok || Status == (int)ZoneStatus.BothChannelsStandBy; } }
 
         /// <summary>
         /// Every member is an int or a bool, so the copy does not follow later updates.
@@ -52,23 +52,23 @@ namespace EvvoNia.Savage.Core
         public static string StatusText(int status, bool portuguese)
         {
             // Unlisted values print as hex: 9 gives "Unknown status 0x09".
-            switch (status)
+            switch ((ZoneStatus)status)
             {
-                case 0:
+                case ZoneStatus.Ok:
                     return "OK";
-                case 1:
+                case ZoneStatus.ProtectionActive:
                     return portuguese ? "Proteção ativada (curto/sobrecorrente)" : "Protection active (short/overcurrent)";
-                case 2:
+                case ZoneStatus.LeftChannelStandBy:
                     return portuguese ? "Canal L em stand-by/mute" : "Left channel stand-by/mute";
-                case 3:
+                case ZoneStatus.ProtectionAndLeftStandBy:
                     return portuguese ? "Proteção + canal L em stand-by" : "Protection + left channel stand-by";
-                case 4:
+                case ZoneStatus.RightChannelStandBy:
                     return portuguese ? "Canal R em stand-by/mute" : "Right channel stand-by/mute";
-                case 5:
+                case ZoneStatus.ProtectionAndRightStandBy:
                     return portuguese ? "Proteção + canal R em stand-by" : "Protection + right channel stand-by";
-                case 6:
+                case ZoneStatus.BothChannelsStandBy:
                     return portuguese ? "Canais L e R em stand-by" : "Both channels stand-by";
-                case 7:
+                case ZoneStatus.ProtectionAndBothStandBy:
                     return portuguese ? "Proteção + canais L e R em stand-by" : "Protection + both channels stand-by";
                 default:
                     return (portuguese ? "Status desconhecido 0x" : "Unknown status 0x") + status.ToString("X2");
