@@ -81,16 +81,16 @@ namespace EvvoNia.Savage.CrestronDriver
                 () => S);
 
             AddProperty(this, "volume",
-                DynamicDefinitions.Number("Volume", 0, 100, 1, "%",
+                DynamicDefinitions.Number("Volume", SavageProtocol.MinVolume, SavageProtocol.MaxVolume, 1, "%",
                     e => ((SavageZoneEntity)e)._volume));
             AddProperty(this, "bass",
-                DynamicDefinitions.Number("Bass", -50, 50, 5, null,
+                DynamicDefinitions.Number("Bass", SavageProtocol.MinEq, SavageProtocol.MaxEq, EqStep, null,
                     e => ((SavageZoneEntity)e)._bass));
             AddProperty(this, "mid",
-                DynamicDefinitions.Number("Mid", -50, 50, 5, null,
+                DynamicDefinitions.Number("Mid", SavageProtocol.MinEq, SavageProtocol.MaxEq, EqStep, null,
                     e => ((SavageZoneEntity)e)._mid));
             AddProperty(this, "treble",
-                DynamicDefinitions.Number("Treble", -50, 50, 5, null,
+                DynamicDefinitions.Number("Treble", SavageProtocol.MinEq, SavageProtocol.MaxEq, EqStep, null,
                     e => ((SavageZoneEntity)e)._treble));
 
             ReloadInputs();
@@ -175,7 +175,7 @@ namespace EvvoNia.Savage.CrestronDriver
         {
             // Midpoint rounding is to even, then the result is clamped. For example, 42.5 becomes
             // 42, 43.5 becomes 44, and 130 becomes 100.
-            int level = SavageProtocol.Clamp((int)Math.Round(value), 0, 100);
+            int level = SavageProtocol.Clamp((int)Math.Round(value), SavageProtocol.MinVolume, SavageProtocol.MaxVolume);
             // While unlicensed the command is logged and ignored; the entity keeps showing
             // the device truth.
             if (!_platform.IsLicensed)
