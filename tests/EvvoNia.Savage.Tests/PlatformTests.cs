@@ -134,7 +134,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J1_ConnectShowsStatusDeviceAndEveryZone()
+        public void ConnectShowsStatusDeviceAndEveryZone()
         {
             // The host's order on a first run: the link comes up before the licence answers Ok.
             _accepted.Reset();
@@ -155,7 +155,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J3_PowerOnAndOff()
+        public void PowerOnAndOff()
         {
             Start();
             Invoke(_platform, "powerOff");
@@ -164,7 +164,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J4_AllZonesOffMutesEveryZoneThenPowersDown()
+        public void AllZonesOffMutesEveryZoneThenPowersDown()
         {
             Start();
             Invoke(_platform, "allZonesOff");
@@ -173,7 +173,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J5_RefreshReadsGeneralAndEveryZone()
+        public void RefreshReadsGeneralAndEveryZone()
         {
             Start();
             Invoke(_platform, "refresh");
@@ -181,7 +181,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J6_RefusedLicenceBlocksEveryCommand()
+        public void RefusedLicenceBlocksEveryCommand()
         {
             Start(403);
             Until(() => Value(_platform, "status") == "Connected" + Blocked);
@@ -195,7 +195,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J7_ZoneOnOffTogglesAndPowersTheDevice()
+        public void ZoneOnOffTogglesAndPowersTheDevice()
         {
             Start();
             Invoke(Zone(2), "turnOn");
@@ -206,7 +206,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J8_VolumeIsDebouncedAndStepped()
+        public void VolumeIsDebouncedAndStepped()
         {
             Start();
             foreach (var level in new[] { 50, 60, 70 }) Invoke(Zone(1), "setVolume", ("value", level));
@@ -218,7 +218,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J9_InputIsSelectedAndATextThatIsNoNumberSendsNothing()
+        public void InputIsSelectedAndATextThatIsNoNumberSendsNothing()
         {
             Start();
             Invoke(Zone(1), "setInput", ("value", "abc"));
@@ -230,7 +230,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J10_ToneLevels()
+        public void ToneLevels()
         {
             Start();
             Invoke(Zone(2), "setBass", ("value", -20));
@@ -241,7 +241,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J11_TileFollowsTheDevicesFrames()
+        public void TileFollowsTheDevicesFrames()
         {
             Start();
             Assert.Equal("Input 1 • 10%", Value(Zone(1), "tileStatus"));
@@ -257,7 +257,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J12_UiExtensionReachesTheZoneCommands()
+        public void UiExtensionReachesTheZoneCommands()
         {
             Start();
             Assert.Contains("tileStatus", Value(Zone(1), "extension:uiDefinition"));
@@ -268,7 +268,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J13_LanguageChangeResendsLabelsStatusAndInputNames()
+        public void LanguageChangeResendsLabelsStatusAndInputNames()
         {
             Start();
             Until(() => Value(_platform, "status") == "Connected");
@@ -284,7 +284,7 @@ namespace EvvoNia.Savage.Tests
         }
 
         [Fact]
-        public void J14_DeviceCategoryIsAmplifier()
+        public void DeviceCategoryIsAmplifier()
         {
             Start();
             Assert.Equal("Amplifier", Value(_platform, "uxCategory"));
