@@ -334,7 +334,7 @@ namespace EvvoNia.Savage.CrestronDriver
             // Stopping the timer prevents a flush after the entity is stopped; the target is
             // dropped with it, so ApplyState follows the device again after a restart.
             _volumeTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            _pendingVolume = null;
+            lock (_volumeTimer) _pendingVolume = null;
             ReadyIndicatorIsReady = false;
             OnlineIndicatorIsOnline = false;
         }
